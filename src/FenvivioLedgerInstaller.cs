@@ -118,11 +118,21 @@ internal static class FenvivioLedgerInstaller
     private static TempFile TempPayloadFile(Stream payload)
     {
         var tempPath = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "fenvivio-ledger-payload-" + Guid.NewGuid().ToString("N") + ".zip");
-        using (var destination = File.Create(tempPath))
+        // The wrapper exists before the copy, so a copy that fails midway still deletes the file.
+        var tempFile = new TempFile(tempPath);
+        try
         {
-            payload.CopyTo(destination);
+            using (var destination = File.Create(tempPath))
+            {
+                payload.CopyTo(destination);
+            }
         }
-        return new TempFile(tempPath);
+        catch
+        {
+            tempFile.Dispose();
+            throw;
+        }
+        return tempFile;
     }
 
     private static void CreateDesktopShortcut(string exePath, string workingDirectory)
