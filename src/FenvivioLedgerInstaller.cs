@@ -151,15 +151,14 @@ internal static class FenvivioLedgerInstaller
             return;
         }
 
-        object shell = Activator.CreateInstance(shellType)!;
-        dynamic dynamicShell = shell;
-        dynamic shortcut = dynamicShell.CreateShortcut(shortcutPath);
+        dynamic shell = Activator.CreateInstance(shellType)!;
+        dynamic shortcut = shell.CreateShortcut(shortcutPath);
         shortcut.TargetPath = exePath;
         shortcut.WorkingDirectory = workingDirectory;
         shortcut.IconLocation = exePath;
         shortcut.Save();
         Marshal.FinalReleaseComObject(shortcut);
-        Marshal.FinalReleaseComObject(dynamicShell);
+        Marshal.FinalReleaseComObject(shell);
     }
 
     private static void ShowMessage(string text, string caption)
